@@ -114,14 +114,16 @@ namespace WinFormUI
         /// </summary>
         public bool LoadHexFile(System.Windows.Forms.Form form)
         {
-            System.Windows.Forms.OpenFileDialog openFileDialog = new System.Windows.Forms.OpenFileDialog();
-            openFileDialog.CheckFileExists = true;
-            openFileDialog.Filter = "Hex File (*.hex)|*.hex";
-
-            if (openFileDialog.ShowDialog(form) == System.Windows.Forms.DialogResult.OK)
+            using (System.Windows.Forms.OpenFileDialog openFileDialog = new System.Windows.Forms.OpenFileDialog())
             {
-                if (LoadHexFile(_handler, openFileDialog.FileName) != (byte)0)
-                    return true;
+                openFileDialog.CheckFileExists = true;
+                openFileDialog.Filter = "Hex File (*.hex)|*.hex";
+
+                if (openFileDialog.ShowDialog(form) == System.Windows.Forms.DialogResult.OK)
+                {
+                    if (LoadHexFile(_handler, openFileDialog.FileName) != (byte)0)
+                        return true;
+                }
             }
 
             return false;
