@@ -56,7 +56,7 @@ namespace WinFormUI
         [DllImport("PIC32UBL.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern void SendCommand(IntPtr handler, byte command, ushort retries, ushort delay);
 
-        [DllImport("PIC32UBL.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport("PIC32UBL.dll", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
         private static extern byte LoadHexFile(IntPtr handler, string fileName);
 
         [DllImport("PIC32UBL.dll", CallingConvention = CallingConvention.Cdecl)]
@@ -121,7 +121,7 @@ namespace WinFormUI
 
                 if (openFileDialog.ShowDialog(form) == System.Windows.Forms.DialogResult.OK)
                 {
-                    if (LoadHexFile(_handler, openFileDialog.FileName) != (byte)0)
+                    if (LoadHexFile(_handler, openFileDialog.FileName) != 0)
                         return true;
                 }
             }
