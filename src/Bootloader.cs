@@ -153,8 +153,7 @@ namespace WinFormUI
 
         private void dispose()
         {
-        
-                if (_handler != IntPtr.Zero)
+            if (_handler != IntPtr.Zero)
             {
                 DestroyBootloader(_handler);
                 // Zeroing the handle makes dispose idempotent, so Dispose followed by the
