@@ -12,7 +12,7 @@ namespace WinFormUI
         #region Variables
 
         /// <summary>
-        /// Window message values are WM_USER (0x0400) plus one and two, presumably posted to the
+        /// Window message values are WM_USER (0x0400) plus one and two, posted to the
         /// hwnd given to OpenPort.
         /// </summary>
         public const int    WM_USER_BOOTLOADER_RESP_OK  = 0x0401;
